@@ -163,14 +163,14 @@ namespace Fb2pg
             // Only text that parses as true or false is accepted. Anything else leaves permiteNull
             // false.
             Boolean.TryParse(row["IS_NULLABLE"].ToString(), out permiteNull);
-            // Upper-casing here also upper-cases string defaults, so DEFAULT 'Si' is kept as SI.
-            String valor = row["COLUMN_DEFAULT"].ToString().ToUpperInvariant().Trim();
+            // The case of the default is kept, so DEFAULT 'Si' stays Si; DEFAULT is found in any case.
+            String valor = row["COLUMN_DEFAULT"].ToString().Trim();
 
             // Evalua los datos del valor de inicio...
             if (!String.IsNullOrEmpty(valor))
             {
                 // El primer valor es DEFAULT no lo necesitamos asi que lo eliminamos...
-                Int32 pos = valor.IndexOf("DEFAULT");
+                Int32 pos = valor.IndexOf("DEFAULT", StringComparison.OrdinalIgnoreCase);
                 if (pos != -1)
                 {
                     // 7 is the length of DEFAULT. All single quotes are removed, so DEFAULT 'ABC'
@@ -178,10 +178,10 @@ namespace Fb2pg
                     valorInicial = valor.Substring(pos + 7);
                     valorInicial = valorInicial.Replace("'", String.Empty).Trim();
 
-                    // Any default containing NOW is swapped for a current-value function. Reading
+                    // A default of NOW is swapped for a current-value function. Reading
                     // TipoPG here throws for unmapped types. TIMESTAMP columns get CURRENT_TIME
                     // here, but AjustaValorInicial returns CURRENT_TIMESTAMP for them.
-                    if (valorInicial.ToUpperInvariant().Contains("NOW"))
+                    if (valorInicial.Equals("NOW", StringComparison.OrdinalIgnoreCase))
                     {
                         if (TipoPG.Equals("date"))
                         {

@@ -129,8 +129,8 @@ namespace Fb2pg
                     // means duplicates are allowed.
                     bool unico2 = (Convert.ToInt32(dr["IS_UNIQUE"].ToString()) == 1);
 
-                    // An index with no matching segments still gets added, with an empty column
-                    // list.
+                    // An index with no matching segments, such as an expression index, still gets
+                    // added, with an empty column list (ToString gives null for an empty collection).
                     CommaDelimitedStringCollection campos2 = new CommaDelimitedStringCollection();
                     bool encontrado2 = false;
                     for (int j = 0; j < maxRows2; j++)
@@ -147,7 +147,7 @@ namespace Fb2pg
                             break;
                     }
 
-                    lista.Add(new TablasIndices(tabla2, nomIndice, campos2.ToString(), unico2));
+                    lista.Add(new TablasIndices(tabla2, nomIndice, campos2.ToString() ?? String.Empty, unico2));
                 }
             }
         }
