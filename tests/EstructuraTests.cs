@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.IO;
 using FirebirdSql.Data.FirebirdClient;
 using Xunit;
@@ -21,6 +22,16 @@ namespace Fb2pg.Tests
             using (FbConnection conn = bd.Abre())
             {
                 Assert.True(InfoEstructuraFirebird.RellenaLista(conn, lista, tabla));
+            }
+            return lista;
+        }
+
+        private List<T> Rellena<T>(Action<DbConnection, List<T>> rellena)
+        {
+            List<T> lista = new List<T>();
+            using (FbConnection conn = bd.Abre())
+            {
+                rellena(conn, lista);
             }
             return lista;
         }
@@ -122,11 +133,7 @@ namespace Fb2pg.Tests
         [Fact]
         public void ClavesPrimariasEnSuOrdenYBusquedaPorTabla()
         {
-            List<TablasClavesPrimarias> claves = new List<TablasClavesPrimarias>();
-            using (FbConnection conn = bd.Abre())
-            {
-                TablasClavesPrimarias.RellenaListaClavesPrimarias(conn, claves);
-            }
+            List<TablasClavesPrimarias> claves = Rellena<TablasClavesPrimarias>(TablasClavesPrimarias.RellenaListaClavesPrimarias);
 
             Assert.Equal(2, claves.Count);
             Assert.Equal("linea,pedido", TablasClavesPrimarias.BuscaCamposTabla(claves, "lineas"));
@@ -136,12 +143,7 @@ namespace Fb2pg.Tests
 
         private List<TablasGeneradores> Generadores()
         {
-            List<TablasGeneradores> lista = new List<TablasGeneradores>();
-            using (FbConnection conn = bd.Abre())
-            {
-                TablasGeneradores.RellenaListaTablasGeneradores(conn, lista);
-            }
-            return lista;
+            return Rellena<TablasGeneradores>(TablasGeneradores.RellenaListaTablasGeneradores);
         }
 
         [Fact]
@@ -164,11 +166,7 @@ namespace Fb2pg.Tests
         [Fact]
         public void IndicesDeUsuarioSinClavesPrimarias()
         {
-            List<TablasIndices> lista = new List<TablasIndices>();
-            using (FbConnection conn = bd.Abre())
-            {
-                TablasIndices.RellenaListaTablasIndices(conn, lista);
-            }
+            List<TablasIndices> lista = Rellena<TablasIndices>(TablasIndices.RellenaListaTablasIndices);
 
             Assert.Equal(3, lista.Count);
             TablasIndices unico = lista.Find(delegate(TablasIndices i) { return i.NombreIndice == "idx_clientes_codigo"; });
