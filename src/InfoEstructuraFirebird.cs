@@ -52,8 +52,8 @@ namespace Fb2pg
         public String ValorInicial { 
             get 
             { 
-                // Computed on every read. The stored default has no quotes, and AjustaValorInicial
-                // adds them or swaps in a current-value function.
+                // Computed on every read. The stored default has no enclosing quotes, and
+                // AjustaValorInicial adds them or swaps in a current-value function.
                 return AjustaValorInicial();
             } 
         }
@@ -173,10 +173,13 @@ namespace Fb2pg
                 Int32 pos = valor.IndexOf("DEFAULT", StringComparison.OrdinalIgnoreCase);
                 if (pos != -1)
                 {
-                    // 7 is the length of DEFAULT. All single quotes are removed, so DEFAULT 'ABC'
-                    // leaves ABC.
-                    valorInicial = valor.Substring(pos + 7);
-                    valorInicial = valorInicial.Replace("'", String.Empty).Trim();
+                    // 7 is the length of DEFAULT. Only the enclosing single quotes are removed, so
+                    // DEFAULT 'ABC' leaves ABC and DEFAULT 'O''Brien' leaves O''Brien.
+                    valorInicial = valor.Substring(pos + 7).Trim();
+                    if (valorInicial.Length > 1 && valorInicial.StartsWith("'") && valorInicial.EndsWith("'"))
+                    {
+                        valorInicial = valorInicial.Substring(1, valorInicial.Length - 2);
+                    }
 
                     // A default of NOW is swapped for a current-value function. Reading
                     // TipoPG here throws for unmapped types. TIMESTAMP columns get CURRENT_TIME
@@ -279,6 +282,9 @@ namespace Fb2pg
 
                 case "blob":
                     return "oid";
+
+                case "boolean":
+                    return "bool";
 
                 default:
                     throw new ArgumentException("Invalid data type");
@@ -447,7 +453,7 @@ namespace Fb2pg
         /// </summary>
         private String AjustaValorInicial()
         {
-            if (!String.IsNullOrEmpty(valorInicial))
+            if (valorInicial != null)
             {
                 // Segun el tipo de datos al que corresponde, lo he observado, y corresponde a FB3.
                 String v = tipoDB.ToUpperInvariant();

@@ -70,6 +70,7 @@ namespace Fb2pg.Tests
             Assert.Contains("    nombre varchar(50) NOT NULL DEFAULT 'Sin nombre' -- Nombre del cliente" + Environment.NewLine, salida);
             Assert.Contains("    importe numeric(15,2) DEFAULT 0" + Environment.NewLine, salida);
             Assert.Contains("    PRIMARY KEY (id)", salida);
+            Assert.Contains("    servida bool DEFAULT FALSE" + Environment.NewLine, salida);
             Assert.Contains("    PRIMARY KEY (linea,pedido)", salida);
             Assert.Contains("Generador gen_clientes: tabla clientes, campo id, valor actual 41", salida);
             Assert.Contains("Índice idx_clientes_codigo: tabla clientes (codigo,nombre) único", salida);
@@ -206,13 +207,6 @@ namespace Fb2pg.Tests
         public void DescripcionReparaAcentosMalLeidos()
         {
             Assert.Equal("Situación", Campo(Campos("clientes"), "estado").Descripcion);
-        }
-
-        [Fact]
-        public void TipoNoListadoLanzaArgumentException()
-        {
-            InfoEstructuraFirebird activo = Campos("v_booleanos")[0];
-            Assert.Throws<ArgumentException>(delegate { return activo.TipoPG; });
         }
     }
 }
