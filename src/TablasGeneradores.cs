@@ -128,11 +128,11 @@ namespace Fb2pg
                             Int32 ultimoValor = 0;
                             // An increment of 0 reads the current value without changing it.
                             cmd.CommandText = String.Format( "SELECT GEN_ID({0},0) FROM RDB$DATABASE", nombre.ToString());
-                            Object doc = cmd.ExecuteScalar();
-                            if (doc != null)
+                            Object valor = cmd.ExecuteScalar();
+                            if (valor != null)
                             {
                                 // Values above Int32.MaxValue throw OverflowException.
-                                ultimoValor = Convert.ToInt32(doc);
+                                ultimoValor = Convert.ToInt32(valor);
                             }
 
                             // Creamos la lista de generadores
