@@ -16,16 +16,6 @@ namespace Fb2pg.Tests
             this.bd = bd;
         }
 
-        private List<InfoEstructuraFirebird> Campos(String tabla)
-        {
-            List<InfoEstructuraFirebird> lista = new List<InfoEstructuraFirebird>();
-            using (FbConnection conn = bd.Abre())
-            {
-                Assert.True(InfoEstructuraFirebird.RellenaLista(conn, lista, tabla));
-            }
-            return lista;
-        }
-
         private List<T> Rellena<T>(Action<DbConnection, List<T>> rellena)
         {
             List<T> lista = new List<T>();
@@ -34,6 +24,14 @@ namespace Fb2pg.Tests
                 rellena(conn, lista);
             }
             return lista;
+        }
+
+        private List<InfoEstructuraFirebird> Campos(String tabla)
+        {
+            return Rellena<InfoEstructuraFirebird>(delegate(DbConnection conn, List<InfoEstructuraFirebird> lista)
+            {
+                Assert.True(InfoEstructuraFirebird.RellenaLista(conn, lista, tabla));
+            });
         }
 
         private static InfoEstructuraFirebird Campo(List<InfoEstructuraFirebird> lista, String nombre)
